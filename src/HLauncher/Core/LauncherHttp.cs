@@ -1,0 +1,6 @@
+namespace HLauncher.Core;
+
+internal static class LauncherHttp
+{
+    public static HttpClient Create() => new() { Timeout = TimeSpan.FromSeconds(30) };
+}

@@ -1,0 +1,3 @@
+namespace HLauncher.Patch;
+
+internal sealed class PatchVerificationException(string message) : Exception(message);
