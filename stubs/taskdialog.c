@@ -61,10 +61,12 @@ intptr_t SendMessageW(void *hwnd, uint32_t msg, intptr_t wParam, intptr_t lParam
       fflush(stdout);
     }
     break;
-  case 0x400 + 108: /* TDM_SET_ELEMENT_TEXT: only a new content text is shown */
-    if (hash((const wchar16 *)lParam) != dialog->content) print("", (const wchar16 *)lParam);
-    dialog->content = hash((const wchar16 *)lParam);
+  case 0x400 + 108: { /* TDM_SET_ELEMENT_TEXT: only a new content text is shown */
+    uint32_t content = hash((const wchar16 *)lParam);
+    if (content != dialog->content) print("", (const wchar16 *)lParam);
+    dialog->content = content;
     break;
+  }
   }
   return 0;
 }
