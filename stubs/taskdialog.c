@@ -54,13 +54,15 @@ intptr_t SendMessageW(void *hwnd, uint32_t msg, intptr_t wParam, intptr_t lParam
   case 0x400 + 105: /* TDM_SET_PROGRESS_BAR_RANGE: the high word is the maximum */
     dialog->range = (int)(lParam >> 16);
     break;
-  case 0x400 + 106: /* TDM_SET_PROGRESS_BAR_POS */
-    if (dialog->range > 0 && wParam * 100 / dialog->range != dialog->percent) {
-      dialog->percent = (int)(wParam * 100 / dialog->range);
-      printf("[%3d%%]\n", dialog->percent);
+  case 0x400 + 106: { /* TDM_SET_PROGRESS_BAR_POS */
+    int percent = dialog->range > 0 ? (int)(wParam * 100 / dialog->range) : 0;
+    if (percent != dialog->percent) {
+      dialog->percent = percent;
+      printf("[%3d%%]\n", percent);
       fflush(stdout);
     }
     break;
+  }
   case 0x400 + 108: { /* TDM_SET_ELEMENT_TEXT: only a new content text is shown */
     uint32_t content = hash((const wchar16 *)lParam);
     if (content != dialog->content) print("", (const wchar16 *)lParam);
